@@ -110,25 +110,26 @@ public class NaServer
         {
             var message = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body, Encoding.UTF8, "text/xml") };
             message.Headers.Authorization = new AuthenticationHeaderValue("Basic", login);
-            XElement results;
+            NaElement results;
             try
             {
                 HttpResponseMessage response = client.Send(message);
                 if ((int)response.StatusCode == 401)
                     throw new NaAuthException(string.Format("Authorization failed for {0}", url));
-                results = XDocument.Load(response.EnsureSuccessStatusCode().Content.ReadAsStream()).Root.Elements().First(e => e.Name.LocalName == "results");
+                results = new NaElement(XDocument.Load(response.EnsureSuccessStatusCode().Content.ReadAsStream()).Root).GetChildByName("results")
+                    ?? throw new NaProtocolException("No results in the reply", null);
             }
             catch (TaskCanceledException ex)
             {
                 throw new TimeoutException(string.Format(": no reply within {0} seconds", TimeOut), ex);
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex is XmlException || ex is InvalidOperationException)
+            catch (Exception ex) when (ex is HttpRequestException || ex is XmlException)
             {
                 throw new NaProtocolException(ex.Message, ex);
             }
-            if ((string)results.Attribute("status") != "passed")
-                throw new NaApiFailedException((string)results.Attribute("reason"));
-            return new NaElement(results);
+            if ((string)results.element.Attribute("status") != "passed")
+                throw new NaApiFailedException((string)results.element.Attribute("reason"));
+            return results;
         }
     }
 }
