@@ -161,11 +161,11 @@ namespace Lordalix
                 Result.Text = nic["link_current_state"]; // link state
                 // Also sent in Difference mode, so the channel shows how many down transitions
                 // happened since the previous run, even though the node keeps a running total.
-                ulong up2dowms = Utils.Convert<ulong>(nic["link_up_to_downs"], "link_up_to_downs"); // link state changes in the last period
+                ulong link_up_to_downs = Utils.Convert<ulong>(nic["link_up_to_downs"], "link_up_to_downs"); // link state changes in the last period
                 Result.Results.Add(
                     new Lordalix.Xml.Result(
                         "Link Up to Downs", 
-                        up2dowms)
+                        link_up_to_downs)
                     {
                         Unit = UnitType.Count,
                         Mode = ModeType.Difference,
