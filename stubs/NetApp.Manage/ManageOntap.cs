@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -114,7 +115,7 @@ public class NaServer
             try
             {
                 HttpResponseMessage response = client.Send(message);
-                if ((int)response.StatusCode == 401)
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
                     throw new NaAuthException(string.Format("Authorization failed for {0}", url));
                 results = new NaElement(XDocument.Load(response.EnsureSuccessStatusCode().Content.ReadAsStream()).Root).GetChildByName("results")
                     ?? throw new NaProtocolException("No results in the reply", null);
